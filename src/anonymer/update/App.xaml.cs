@@ -42,7 +42,7 @@ namespace anonymer.update
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            SetCurrentProcessExplicitAppUserModelID(AppName);
+            SetCurrentProcessExplicitAppUserModelID(AppUserModelId);
             logger.checkLogFileDate();
 
             if (System.Windows.Forms.SystemInformation.TerminalServerSession)
@@ -226,7 +226,7 @@ namespace anonymer.update
             }
         }
 
-        private void BackendRunningOpenBrowser()
+        internal void BackendRunningOpenBrowser()
         {
             // Kein zweiter Browser-Tab im Restart-Modus: der bestehende Forge-Tab verbindet sich
             // mit dem neu gestarteten Backend automatisch neu (Reconnect-Overlay).
