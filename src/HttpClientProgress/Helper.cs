@@ -156,6 +156,7 @@ namespace HttpClientProgress
                             }
 
                             long bytesDownloaded = 0;
+                            bool copyFailed = false;
                             using (Stream download = await response.Content.ReadAsStreamAsync())
                             using (FileStream destination = new FileStream(destinationPath,
                                        append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
@@ -188,6 +189,7 @@ namespace HttpClientProgress
                                         " (" +
                                         (contentLength.HasValue ? (bytesDownloaded * 100.0 / contentLength.Value).ToString("F1") : "?") +
                                         " %)", 10);
+                                    copyFailed = true;
                                 }
                             }
 
@@ -203,11 +205,11 @@ namespace HttpClientProgress
                                 outcome.ExpectedBytes = 0;
                             outcome.TotalKnown = outcome.ExpectedBytes > 0;
                             outcome.BytesOnDisk = new FileInfo(destinationPath).Length;
-                            outcome.Complete = !outcome.TotalKnown || outcome.BytesOnDisk == outcome.ExpectedBytes;
+                            outcome.Complete = !copyFailed && (!outcome.TotalKnown || outcome.BytesOnDisk == outcome.ExpectedBytes);
                             if (!outcome.Complete)
                             {
                                 logger.LogWarning(prefix + $"'{requestUrl}' wurde nur unvollständig übertragen: " +
-                                    $"{FormatSize(outcome.BytesOnDisk)} von {FormatSize(outcome.ExpectedBytes)}.");
+                                    $"{FormatSize(outcome.BytesOnDisk)} von {(outcome.TotalKnown ? FormatSize(outcome.ExpectedBytes) : "unbekannt")}.");
                             }
                             return outcome;
                         }

@@ -3,6 +3,7 @@ using HttpClientProgress;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.IO.Pipelines;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -119,6 +120,16 @@ namespace anonymer.update.Tests
 
             Assert.False(outcome.Complete);
             Assert.Equal(Source.Length, outcome.BytesOnDisk);
+        }
+
+        [Fact]
+        public async Task BrokenBodyWithoutSizeIsIncomplete()
+        {
+            var body = new Pipe(); // ohne Content-Length, Verbindung bricht beim Lesen ab
+            body.Writer.Complete(new IOException("Verbindung abgebrochen"));
+            DownloadOutcome outcome = await Download(r => new HttpResponseMessage(HttpStatusCode.OK) { RequestMessage = r, Content = new StreamContent(body.Reader.AsStream()) });
+
+            Assert.False(outcome.Complete);
         }
     }
 }

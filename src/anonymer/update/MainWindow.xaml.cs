@@ -5,12 +5,13 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Windows;
 
 namespace anonymer.update
 {
     /// <summary>
-    /// Update-Dialog: laedt das Update (UpdateUrl aus App.config), fuehrt das Setup aus
+    /// Update-Dialog: laedt das Update (UpdateUrl aus App.config), fuehrt das Setup aus, wenn es UpdateSha256 entspricht,
     /// und oeffnet danach den Browser (App.BackendRunningOpenBrowser).
     /// </summary>
     public partial class MainWindow : Window
@@ -39,19 +40,32 @@ namespace anonymer.update
                 if (outcome.Complete)
                 {
                     string size = HttpClientProgressExtensions.FormatSize(outcome.BytesOnDisk);
-                    StatusText.Text = $"Update geladen ({size}). Setup wird ausgeführt...";
-                    logger.LogInfo($"Update geladen: '{setupPath}' ({size}) - Setup wird gestartet");
-                    try
+                    // Setup nur ausfuehren, wenn seine SHA-256-Pruefsumme der Einstellung 'UpdateSha256' entspricht
+                    string hash;
+                    using (FileStream file = File.OpenRead(setupPath))
+                        hash = Convert.ToHexString(await SHA256.HashDataAsync(file));
+                    if (!hash.Equals(ConfigurationManager.AppSettings["UpdateSha256"]?.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
-                        using (Process setup = Process.Start(new ProcessStartInfo { FileName = setupPath, UseShellExecute = true }))
-                        {
-                            if (setup != null)
-                                await setup.WaitForExitAsync();
-                        }
+                        logger.LogError($"Update '{setupPath}' wird nicht ausgeführt: SHA-256 {hash} entspricht nicht der Einstellung 'UpdateSha256'");
+                        MessageBox.Show("Das Update ist beschädigt oder nicht freigegeben und wird nicht ausgeführt.",
+                            App.AppName, MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
-                    catch (Exception ex)
+                    else
                     {
-                        logger.LogError($"Setup konnte nicht gestartet werden ('{setupPath}'): {ex.Message}");
+                        StatusText.Text = $"Update geladen ({size}). Setup wird ausgeführt...";
+                        logger.LogInfo($"Update geladen: '{setupPath}' ({size}) - Setup wird gestartet");
+                        try
+                        {
+                            using (Process setup = Process.Start(new ProcessStartInfo { FileName = setupPath, UseShellExecute = true }))
+                            {
+                                if (setup != null)
+                                    await setup.WaitForExitAsync();
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.LogError($"Setup konnte nicht gestartet werden ('{setupPath}'): {ex.Message}");
+                        }
                     }
                 }
             }
