@@ -39,7 +39,6 @@ namespace anonymer.update
 
                 if (outcome.Complete)
                 {
-                    string size = HttpClientProgressExtensions.FormatSize(outcome.BytesOnDisk);
                     // Setup nur ausfuehren, wenn seine SHA-256-Pruefsumme der Einstellung 'UpdateSha256' entspricht
                     string hash;
                     using (FileStream file = File.OpenRead(setupPath))
@@ -52,6 +51,7 @@ namespace anonymer.update
                     }
                     else
                     {
+                        string size = HttpClientProgressExtensions.FormatSize(outcome.BytesOnDisk);
                         StatusText.Text = $"Update geladen ({size}). Setup wird ausgeführt...";
                         logger.LogInfo($"Update geladen: '{setupPath}' ({size}) - Setup wird gestartet");
                         try
