@@ -82,7 +82,7 @@ namespace anonymer.update
             bool isTS = CertificateHelper.IsTerminalServer;
             string mutexName = isTS
                 ? $"Local\\{MutexBaseName}_{Process.GetCurrentProcess().SessionId}"
-                : @"Global\AnonymerUpdateSingleInstance";
+                : $"Global\\{MutexBaseName}";
 
             try
             {
@@ -239,7 +239,7 @@ namespace anonymer.update
             // Zertifikat prüfen/installieren (gleiche Logik wie Updater-Flow)
             CertificateHelper.EnsureCertificateTrusted();
 
-            // Richtige URL wählen: CheckCertificate-Dialog hat entschieden
+            // Richtige URL wählen: CertificateDialog hat entschieden
             string url = CertificateHelper.UseHttps
                 ? "https://localhost:5051/anon"
                 : "http://localhost:5050/anon";
