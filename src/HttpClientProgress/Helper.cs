@@ -169,7 +169,7 @@ namespace HttpClientProgress
                                         streamProgress = new Progress<long>(totalBytes =>
                                         {
                                             bytesDownloaded = totalBytes;
-                                            progress.Report((float)(alreadyOnDisk + totalBytes) / (float)totalLength * 100f);
+                                            progress.Report((float)(alreadyOnDisk + totalBytes) / totalLength * 100f);
                                         });
                                     }
 
