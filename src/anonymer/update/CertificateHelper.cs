@@ -93,7 +93,7 @@ namespace anonymer.update
         /// <summary>True wenn Backend auf HTTPS läuft (Zertifikat installiert). False = Fallback auf HTTP.</summary>
         public static bool UseHttps => _useHttps;
 
-        /// <summary>Prüft ob Zertifikat bereits vertraut ist (für CheckCertificate-Dialog).</summary>
+        /// <summary>Prüft ob Zertifikat bereits vertraut ist (für CertificateDialog).</summary>
         public static bool IsCertificateTrusted()
         {
             try
